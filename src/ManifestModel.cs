@@ -20,6 +20,11 @@ public sealed class Manifest
     /// </summary>
     [JsonPropertyName("exe")]    public string Exe { get; set; } = "Ixvevik.exe";
     [JsonPropertyName("pliki")]  public List<RemoteFile> Files { get; set; } = new();
+    /// <summary>
+    /// Raw text of a web game's app-manifest.json, written into the game folder after an install;
+    /// not part of a channel manifest.
+    /// </summary>
+    [JsonIgnore] public string? Raw { get; set; }
 }
 
 public sealed class RemoteFile
