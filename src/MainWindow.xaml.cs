@@ -224,7 +224,9 @@ public partial class MainWindow : Window
         SetState(State.Checking, full ? "Sprawdzanie wszystkich plików gry…" : "Sprawdzanie aktualizacji…");
         try
         {
-            var m = await Updater.FetchManifest(http, before.UpdateBase, cfg.Channel(before), cts.Token);
+            var m = before.IsWeb
+                ? await Updater.FetchWebManifest(http, before.WebManifest, cts.Token)
+                : await Updater.FetchManifest(http, before.UpdateBase, cfg.Channel(before), cts.Token);
             if (serial != checkSerial) return;
             manifest = m;
             NotesText.Text = m.Notes;
@@ -318,8 +320,10 @@ public partial class MainWindow : Window
         Bar.Visibility = Visibility.Visible;
         try
         {
+            // A web game fetches each file from its WebFiles address and needs no token.
             await Updater.Apply(http, game.UpdateBase, manifest, plan, GameDir,
-                new Progress<Progress>(ShowProgress), cts.Token, cfg.Token);
+                new Progress<Progress>(ShowProgress), cts.Token, game.IsWeb ? null : cfg.Token,
+                game.IsWeb ? (RemoteFile f) => Updater.WebFileUrl(game.WebFiles, f) : null);
             // Re-checking after install confirms the files and sets the final state. The success
             // text replaces the status only if that check ended Ready.
             await CheckAsync(false);
@@ -339,6 +343,26 @@ public partial class MainWindow : Window
         if (!File.Exists(GameExe))
         {
             SetState(State.NotInstalled, "Nie znaleziono pliku gry. Pobierz ją ponownie.");
+            return;
+        }
+        // A web game runs in the launcher's own window instead of a process.
+        if (game.IsWeb)
+        {
+            var w = new WebGameWindow(game, GameDir, cfg.WebFullscreen);
+            w.Show();
+            if (cfg.CloseOnLaunch)
+            {
+                Close();
+                return;
+            }
+            SetState(State.Running, "Gra działa. Launcher wróci po jej zamknięciu.");
+            WindowState = WindowState.Minimized;
+            w.Closed += (_, _) =>
+            {
+                WindowState = WindowState.Normal;
+                Activate();
+                SetState(State.Ready, "Gra zamknięta. Do zobaczenia.");
+            };
             return;
         }
         var psi = new ProcessStartInfo(GameExe) { WorkingDirectory = GameDir, UseShellExecute = false };
@@ -609,7 +633,7 @@ public partial class MainWindow : Window
     private void MinimizeClick(object sender, RoutedEventArgs e) => WindowState = WindowState.Minimized;
     private void CloseClick(object sender, RoutedEventArgs e) => Close();
     private void SiteClick(object sender, RoutedEventArgs e) => Open(game.Site);
-    private void DiscordClick(object sender, RoutedEventArgs e) => Open("https://discord.com/users/000000000000000000");
+    private void DiscordClick(object sender, RoutedEventArgs e) => Open(Server.Discord);
 
     private void OverlayClick(object sender, MouseButtonEventArgs e)
     {

@@ -27,16 +27,17 @@ public static class Server
     public static string LauncherBase => (Environment.GetEnvironmentVariable("LORLAVO_URL") ?? (Site + "/launcher/")).TrimEnd('/') + "/";
 
     /// <summary>
-    /// Pobiera newsy.json z serwera gry.
+    /// Pobiera newsy gry: z jej adresu newsów, a bez niego newsy.json z serwera gry.
     /// Brak pliku, zła odpowiedź albo brak sieci zwróci pustą listę (nie wyjątek).
     /// </summary>
     public static async Task<List<NewsItem>> FetchNews(HttpClient http, GameEntry game, CancellationToken ct)
     {
         try
         {
+            var url = string.IsNullOrEmpty(game.NewsUrl) ? game.UpdateBase + "newsy.json" : game.NewsUrl;
             // The ticks query makes each URL unique so caches never serve an old list; a JSON null
             // becomes an empty list.
-            return await http.GetFromJsonAsync<List<NewsItem>>(game.UpdateBase + "newsy.json?t=" + DateTime.UtcNow.Ticks, ct) ?? new();
+            return await http.GetFromJsonAsync<List<NewsItem>>(url + "?t=" + DateTime.UtcNow.Ticks, ct) ?? new();
         }
         catch
         {
