@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Media;
@@ -45,7 +46,7 @@ public sealed class WebGameWindow : Window
         var core = view.CoreWebView2;
         // The game folder is served under the game's own host, so the page gets a real https
         // origin (and its own localStorage) instead of file://.
-        core.SetVirtualHostNameToFolderMapping(game.WebHost, dir, CoreWebView2HostResourceAccessKind.Allow);
+        core.SetVirtualHostNameToFolderMapping(game.WebHost, Path.GetFullPath(dir), CoreWebView2HostResourceAccessKind.Allow);
         // The page reads window.budboxDesktop to know it runs in the PC launcher.
         await core.AddScriptToExecuteOnDocumentCreatedAsync(
             "window.budboxDesktop = { version: " + JsonSerializer.Serialize(App.Version) + " };");
