@@ -27,7 +27,10 @@ public static class Updater
         var json = await http.GetStringAsync(url, ct);
         var m = JsonSerializer.Deserialize<Manifest>(json) ?? throw new InvalidDataException("Pusty manifest kanału.");
         foreach (var f in m.Files)
+        {
             if (!SafePath(f.Path)) throw new InvalidDataException("Niedozwolona ścieżka w manifeście: " + f.Path);
+            if (!IsHash(f.Hash)) throw new InvalidDataException("Zła suma pliku: " + f.Path);
+        }
         return m;
     }
 
@@ -41,6 +44,9 @@ public static class Updater
         && !Path.IsPathRooted(p)
         && !p.Split('/', '\\').Any(s => s == ".." || s == "")
         && p.IndexOfAny(Path.GetInvalidPathChars()) < 0;
+
+    // The hash names the file in the download folder, so it must be 64 hex digits and nothing else.
+    private static bool IsHash(string? h) => h?.Length == 64 && h.All(Uri.IsHexDigit);
 
     public static InstallState ReadState(string dir)
     {
@@ -76,8 +82,8 @@ public static class Updater
             if (!SafePath(f.Name) || f.Name.Equals(WebManifestFile, StringComparison.OrdinalIgnoreCase) || f.Name.Equals(StateFile, StringComparison.OrdinalIgnoreCase) || f.Name.StartsWith(".pobieranie/"))
                 throw new InvalidDataException("Niedozwolona ścieżka w manifeście: " + f.Name);
             var h = f.Value.GetProperty("h").GetString() ?? "";
-            // The hash must be 64 characters. It is lowercased to match Sha256's output.
-            if (h.Length != 64) throw new InvalidDataException("Zła suma pliku: " + f.Name);
+            // The hash must be 64 hex digits. It is lowercased to match Sha256's output.
+            if (!IsHash(h)) throw new InvalidDataException("Zła suma pliku: " + f.Name);
             m.Files.Add(new RemoteFile { Path = f.Name, Size = f.Value.GetProperty("s").GetInt64(), Hash = h.ToLowerInvariant() });
         }
         if (m.Files.Count == 0) throw new InvalidDataException("Pusty manifest gry.");

@@ -45,7 +45,7 @@ public class RuleTests
     }
 
     [Fact]
-    public async Task FetchWebManifest_refuses_manifests_it_cannot_install_safely()
+    public async Task Manifests_that_cannot_be_installed_safely_are_refused()
     {
         static string Files(string name, string hash) => "{\"files\":{\"" + name + "\":{\"s\":1,\"h\":\"" + hash + "\"}}}";
         var good = new string('a', 64);
@@ -58,11 +58,16 @@ public class RuleTests
             Files(".launcher.json", good),
             Files(".pobieranie/x", good),
             Files("x", "abc"),
+            Files("x", new string('g', 64)),
         ];
-        await using var site = await TestSite.StartAsync(TestSite.Data(bad.Select((m, i) => ($"zle/{i}.json", m)).ToArray()));
+        const string channel = """{"pliki":[{"p":"x","s":1,"h":"gggggggggggggggggggggggggggggggggggggggggggggggggggggggggggggggg"}]}""";
+        await using var site = await TestSite.StartAsync(TestSite.Data(
+            [.. bad.Select((m, i) => ($"zle/{i}.json", m)), ("zle/kanaly/stabilna.json", channel)]));
         for (var i = 0; i < bad.Length; i++)
             await Assert.ThrowsAsync<InvalidDataException>(
                 () => Updater.FetchWebManifest(site.Http, $"{site.Url}/zle/{i}.json", default));
+        await Assert.ThrowsAsync<InvalidDataException>(
+            () => Updater.FetchManifest(site.Http, site.Url + "/zle/", "stabilna", default));
     }
 
     [Fact]
