@@ -587,8 +587,8 @@ public partial class MainWindow : Window
         var target = Path.Combine(dlg.FolderName, game.Folder);
         var source = GameDir;
         // The paths are compared case-insensitively after normalising, so moving into the same
-        // folder does nothing.
-        if (string.Equals(Path.GetFullPath(target), Path.GetFullPath(source),
+        // folder, or into one inside it (which the delete below would take with it), does nothing.
+        if (Path.GetFullPath(target + "\\").StartsWith(Path.GetFullPath(source + "\\"),
                 StringComparison.OrdinalIgnoreCase)) return;
         SettingsPanel.Visibility = Visibility.Collapsed;
         SetState(State.Busy, "Przenoszenie gry do " + target + "…");
