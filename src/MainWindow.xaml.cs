@@ -477,7 +477,7 @@ public partial class MainWindow : Window
             cfg.Nick = "";
             cfg.Save();
             ShowAccount();
-            await CheckAsync(false);
+            if (state is not (State.Busy or State.Running)) await CheckAsync(false);
             return;
         }
         LoginEmail.Text = cfg.Email;
@@ -500,7 +500,7 @@ public partial class MainWindow : Window
             LoginPassword.Clear();
             LoginPanel.Visibility = Visibility.Collapsed;
             ShowAccount();
-            await CheckAsync(false);
+            if (state is not (State.Busy or State.Running)) await CheckAsync(false);
         }
         catch (Exception ex)
         {
@@ -558,7 +558,9 @@ public partial class MainWindow : Window
         cfg.Channels[game.Id] = ch;
         cfg.Save();
         ShowChannel();
-        await CheckAsync(false);
+        // During an install, a move or a game the channel is only saved, as a check now would end
+        // the Busy or Running state; the check that ends an install or a move picks it up.
+        if (state is not (State.Busy or State.Running)) await CheckAsync(false);
     }
 
     private void CloseOnLaunchClick(object sender, RoutedEventArgs e)
@@ -575,6 +577,7 @@ public partial class MainWindow : Window
 
     private async void RepairClick(object sender, RoutedEventArgs e)
     {
+        if (state is State.Busy or State.Running) return;
         SettingsPanel.Visibility = Visibility.Collapsed;
         await CheckAsync(true);
     }
