@@ -389,7 +389,6 @@ public partial class MainWindow : Window
             }
             SetState(State.Running, "Gra działa. Launcher wróci po jej zamknięciu.");
             WindowState = WindowState.Minimized;
-            proc.EnableRaisingEvents = true;
             // Exited is raised on a thread-pool thread, so the UI update is marshalled back to the
             // dispatcher.
             proc.Exited += (_, _) => Dispatcher.Invoke(() =>
@@ -400,6 +399,8 @@ public partial class MainWindow : Window
                     ? "Gra zamknięta. Do zobaczenia na polu bitwy."
                     : $"Gra zakończyła się z kodem {proc.ExitCode}. Jeśli to się powtarza, użyj Ustawienia › Napraw pliki.");
             });
+            // Turned on only once the handler is attached, so a game that ends at once is not missed.
+            proc.EnableRaisingEvents = true;
         }
         catch (Exception ex)
         {
