@@ -79,7 +79,7 @@ public static class Updater
         {
             // These names would overwrite the launcher's own manifest, its state file, or its
             // download folder.
-            if (!SafePath(f.Name) || f.Name.Equals(WebManifestFile, StringComparison.OrdinalIgnoreCase) || f.Name.Equals(StateFile, StringComparison.OrdinalIgnoreCase) || f.Name.StartsWith(".pobieranie/"))
+            if (!SafePath(f.Name) || f.Name.Equals(WebManifestFile, StringComparison.OrdinalIgnoreCase) || f.Name.Equals(StateFile, StringComparison.OrdinalIgnoreCase) || f.Name.StartsWith(TempDir + "/"))
                 throw new InvalidDataException("Niedozwolona ścieżka w manifeście: " + f.Name);
             var h = f.Value.GetProperty("h").GetString() ?? "";
             // The hash must be 64 hex digits. It is lowercased to match Sha256's output.
@@ -176,7 +176,7 @@ public static class Updater
                     using var resp = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
                     // 401 and 403 become UnauthorizedAccessException, which the retry filter
                     // skips, so a refused login fails at once.
-                    if (resp.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
+                    if (resp.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
                         throw new UnauthorizedAccessException("Serwer nie wydał plików gry: zaloguj się kontem TALVELIO, które ma tę grę (klucz w profilu).");
                     resp.EnsureSuccessStatusCode();
                     await using (var src = await resp.Content.ReadAsStreamAsync(ct))
