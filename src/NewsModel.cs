@@ -11,17 +11,17 @@ public sealed class LauncherRelease
     /// Parsed by Server.IsNewer, so it must be a dotted numeric version or the update is never
     /// offered.
     /// </summary>
-    [System.Text.Json.Serialization.JsonPropertyName("wersja")] public string Version { get; set; } = "";
+    [JsonPropertyName("wersja")] public string Version { get; set; } = "";
     /// <summary>
     /// Relative to Server.LauncherBase; it is appended as is.
     /// </summary>
-    [System.Text.Json.Serialization.JsonPropertyName("plik")]   public string File { get; set; } = "";
+    [JsonPropertyName("plik")]   public string File { get; set; } = "";
     /// <summary>
     /// Lowercase hex SHA-256 of the whole file; an uppercase value always fails the check in
     /// SelfUpdate.
     /// </summary>
-    [System.Text.Json.Serialization.JsonPropertyName("h")]      public string Hash { get; set; } = "";
-    [System.Text.Json.Serialization.JsonPropertyName("opis")]   public string Notes { get; set; } = "";
+    [JsonPropertyName("h")]      public string Hash { get; set; } = "";
+    [JsonPropertyName("opis")]   public string Notes { get; set; } = "";
 }
 
 /// <summary>Wpis z newsy.json — tytuł, tekst, data, obraz i link.</summary>
