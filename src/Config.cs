@@ -24,7 +24,7 @@ public sealed class Config
     /// </summary>
     public string GameDir(GameEntry g)
         => GameDirs.TryGetValue(g.Id, out var d) && !string.IsNullOrWhiteSpace(d)
-            ? d!
+            ? d
             : DefaultGameDir(g);
 
     /// <summary>
@@ -32,7 +32,7 @@ public sealed class Config
     /// </summary>
     public string Channel(GameEntry g)
         => Channels.TryGetValue(g.Id, out var c) && c is "testy" or "stabilna"
-            ? c! : "stabilna";
+            ? c : "stabilna";
 
     // Konto web-gry.
     public string Email { get; set; } = "";
