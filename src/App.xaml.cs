@@ -17,7 +17,7 @@ public partial class App
     {
         base.OnStartup(e);
 
-        // `--test-update <folder> <bazowy-url-manifestu>` — test aktualisacji poza oknem.
+        // `--test-update <folder> <kanał>` — test aktualizacji poza oknem.
         if (e.Args.Length >= 3 && e.Args[0] == "--test-update")
         {
             var dir = e.Args[1];
@@ -32,7 +32,7 @@ public partial class App
                 // falls back to the first listed game.
                 var game = Games.All.Find(x => x.Id == (gi >= 0 && gi + 1 < e.Args.Length ? e.Args[gi + 1] : "ixvevik"))
                            ?? Games.All[0];
-                // Web games read their manifest from WebManifest and ignore the URL argument.
+                // Web games read their manifest from WebManifest and ignore the channel argument.
                 var manifest = game.IsWeb
                     ? await Updater.FetchWebManifest(http, game.WebManifest, CancellationToken.None)
                     : await Updater.FetchManifest(http, game.UpdateBase, e.Args[2], CancellationToken.None);
